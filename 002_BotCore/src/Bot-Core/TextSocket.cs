@@ -1,0 +1,114 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace Bot_Core
+{
+	internal class TextSocket : IDisposable
+	{
+		public event Action<object> Connected;
+		public event Action<object, string> Sent;
+		public event Action<object, string> Received;
+
+		public bool IsConnected { get; private set; }
+
+		public readonly EndPoint EndPoint;
+		private readonly Socket Socket;
+		private readonly Encoder Encoder;
+		private readonly Decoder Decoder;
+		private bool Disposed;
+
+		public TextSocket(EndPoint endPoint, Encoding encoding)
+		{
+			this.EndPoint = endPoint;
+			this.IsConnected = false;
+			this.Socket = new Socket(this.EndPoint.AddressFamily, SocketType.Stream, ProtocolType.IP);
+			this.Encoder = encoding.GetEncoder();
+			this.Decoder = encoding.GetDecoder();
+
+			this.Socket.BeginConnect(this.EndPoint, this.ConnectCallback, null);
+		}
+
+		~TextSocket()
+		{
+			this.Dispose(false);
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		protected virtual void Dispose(bool disposing)
+		{
+			if (!this.Disposed)
+			{
+				if (disposing)
+				{
+					this.Socket.Close();
+				}
+
+				this.Disposed = true;
+			}
+		}
+
+		private void ConnectCallback(IAsyncResult result)
+		{
+			this.Socket.EndConnect(result);
+
+			this.IsConnected = this.Socket.Connected;
+
+			if (this.IsConnected)
+			{
+				if (this.Connected != null)
+				{
+					this.Connected(this);
+				}
+
+				byte[] bytes = new byte[1024];
+
+				this.Socket.BeginReceive(bytes, 0, bytes.Length, SocketFlags.None, this.ReceiveCallback, bytes);
+			}
+		}
+
+		private void SendCallback(IAsyncResult result)
+		{
+			this.Socket.EndSend(result);
+
+			if (this.Sent != null)
+			{
+				this.Sent(this, (string)result.AsyncState);
+			}
+		}
+
+		private void ReceiveCallback(IAsyncResult result)
+		{
+			byte[] bytes = (byte[])result.AsyncState;
+			int offset = this.Socket.EndReceive(result);
+			char[] chars = new char[this.Decoder.GetCharCount(bytes, 0, offset, false)];
+
+			this.Decoder.GetChars(bytes, 0, offset, chars, 0, false);
+
+			if (this.Received != null)
+			{
+				this.Received(this, new string(chars));
+			}
+
+			if (!this.Disposed && offset > 0)
+			{
+				this.Socket.BeginReceive(bytes, 0, bytes.Length, SocketFlags.None, this.ReceiveCallback, bytes);
+			}
+		}
+
+		public void Send(string text)
+		{
+			char[] chars = text.ToCharArray();
+			byte[] bytes = new byte[this.Encoder.GetByteCount(chars, 0, chars.Length, false)];
+
+			this.Encoder.GetBytes(chars, 0, chars.Length, bytes, 0, false);
+			this.Socket.BeginSend(bytes, 0, bytes.Length, SocketFlags.None, this.SendCallback, text);
+		}
+	}
+}

@@ -145,7 +145,7 @@ namespace Bot_Core
 
 					quote = !quote;
 				}
-				else if (right.Contains(ch))
+				else if (right.Contains(ch) && (depth[right.IndexOf(ch)] || !left.Contains(ch)))
 				{
 					// In case of a quote, add it after unescaping unless unescaping is turned off.
 					if (quote)

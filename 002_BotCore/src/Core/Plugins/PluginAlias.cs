@@ -40,8 +40,6 @@ namespace Bot_Core
 			
 			data[".transitory.alias.expanded"] = "yes";
 
-			data["msg.dispatch"] = "commanddispatch.command";
-
 			return new String[] { String.Join(" ", new[] { Aliases[key] }.Concat(PluginUtil.ArgV(text).Skip(1)).ToArray()) };
 		}
 

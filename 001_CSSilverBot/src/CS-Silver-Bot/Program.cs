@@ -10,7 +10,7 @@ namespace CS_Silver_Bot
         {
             using (CSSBot Bot = new CSSBot())
             {
-                IPAddress[] host = Dns.GetHostAddresses("irc.chatnet.example");
+                IPAddress[] host = Dns.GetHostAddresses(args.Length > 0 ? args[0] : "irc.chatnet.example");
                 using (Bot.Connect(new IPEndPoint(host[0], 6667))) 
                 { Bot.Run();}
             }

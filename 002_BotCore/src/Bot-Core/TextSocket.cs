@@ -26,7 +26,11 @@ namespace Bot_Core
 			this.Socket = new Socket(this.EndPoint.AddressFamily, SocketType.Stream, ProtocolType.IP);
 			this.Encoder = encoding.GetEncoder();
 			this.Decoder = encoding.GetDecoder();
+		}
 
+		// Connects once the events are handled, so that a quick connect loses no event.
+		public void Connect()
+		{
 			this.Socket.BeginConnect(this.EndPoint, this.ConnectCallback, null);
 		}
 

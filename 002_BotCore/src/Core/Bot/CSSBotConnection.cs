@@ -36,6 +36,7 @@ namespace Bot_Core
 			Socket.Received     += Socket_Received;
 
 			Bot.Connections.Add(this);
+			Socket.Connect();
 		}
 
 		~CSSBotConnection()

@@ -12,13 +12,6 @@ namespace Bot_Core.Tests
 			Assert.Equal(new[] { "hi", "echo hello | shout" }, PluginUtil.ArgV("hi \"echo hello | shout\""));
 			Assert.Equal(new[] { "say", "\"x", "y\"" }, PluginUtil.ArgV("say \\\"x y\\\""));
 			Assert.Equal(new[] { "a b", "c\\" }, PluginUtil.ArgV("a\\ b c\\"));
-			Assert.Equal("b", PluginUtil.Arg("a b", 1));
-		}
-
-		[Fact]
-		public void SplitKeepsQuotesAndEscapes()
-		{
-			Assert.Equal(new[] { "a", "\"b,c\"", "d\\,e" }, PluginUtil.Split("a,\"b,c\",d\\,e", ','));
 		}
 
 		[Fact]

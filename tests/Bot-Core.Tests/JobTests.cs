@@ -20,13 +20,10 @@ namespace Bot_Core.Tests
 
 			try
 			{
-				using (IrcServer server = new IrcServer())
+				using (IrcServer server = new IrcServer().Welcome())
 				{
-					server.Expect("NICK cssb", "USER cssb * * cssb");
 					server.Send("PING :x");
 					server.Expect("PONG :x");
-					server.Send(":irc.test 001 cssb :Welcome");
-					server.Expect("JOIN #cssb");
 				}
 			}
 			finally

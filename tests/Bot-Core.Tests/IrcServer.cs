@@ -12,8 +12,8 @@ namespace Bot_Core.Tests
 	sealed class IrcServer : IDisposable
 	{
 		readonly TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
-		readonly CSSBot Bot = new CSSBot();
-		readonly TcpClient Client;
+		public readonly CSSBot Bot = new CSSBot();
+		public readonly TcpClient Client;
 		readonly StreamReader Reader;
 		readonly StreamWriter Writer;
 		public readonly Task Running;

@@ -22,8 +22,20 @@ namespace Bot_Core.Tests
 			{
 				using (IrcServer server = new IrcServer().Welcome())
 				{
+					server.Send("");
+					server.Send(":alice!a@h AWAY");
 					server.Send("PING :x");
 					server.Expect("PONG :x");
+				}
+
+				// A server that refuses the connection ends the run.
+				TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+				closed.Start();
+				closed.Stop();
+				using (CSSBot bot = new CSSBot())
+				{
+					bot.Connect(closed.LocalEndpoint);
+					Assert.True(Task.Run(bot.Run).Wait(10000));
 				}
 			}
 			finally
@@ -166,6 +178,18 @@ namespace Bot_Core.Tests
 				Assert.True(server.Running.Wait(10000));
 				Assert.Null(server.Read());
 			}
+
+			// Disposing the bot closes its link, and a server that closes the link ends the run.
+			using (IrcServer server = new IrcServer().Welcome())
+			{
+				server.Bot.Dispose();
+				Assert.True(server.Running.Wait(10000));
+			}
+			using (IrcServer server = new IrcServer().Welcome())
+			{
+				server.Client.Client.Shutdown(SocketShutdown.Send);
+				Assert.True(server.Running.Wait(10000));
+			}
 		}
 
 		[Fact]
@@ -175,12 +199,15 @@ namespace Bot_Core.Tests
 			http.Start();
 			Task.Run(() =>
 			{
-				using (TcpClient client = http.AcceptTcpClient())
+				foreach (string status in new[] { "200 OK", "404 Not Found" })
 				{
-					StreamReader reader = new StreamReader(client.GetStream());
-					while (reader.ReadLine() != "") { }
-					byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Type: text/plain\r\nContent-Length: 22\r\n\r\nfirst line\nsecond line");
-					client.GetStream().Write(reply, 0, reply.Length);
+					using (TcpClient client = http.AcceptTcpClient())
+					{
+						StreamReader reader = new StreamReader(client.GetStream());
+						while (reader.ReadLine() != "") { }
+						byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.0 " + status + "\r\nContent-Type: text/plain\r\nContent-Length: 22\r\n\r\nfirst line\nsecond line");
+						client.GetStream().Write(reply, 0, reply.Length);
+					}
 				}
 			});
 
@@ -191,6 +218,8 @@ namespace Bot_Core.Tests
 				server.Expect("PRIVMSG #cssb :alice: first line", "PRIVMSG #cssb :alice: second line");
 				server.Say("@curl ftp://x");
 				server.Expect("PRIVMSG #cssb :alice: Invalid URI (use http: or https:).");
+				server.Say("@curl " + uri);
+				server.Expect("PRIVMSG #cssb :alice: Invalid response (Not Found)");
 
 				// A plugin that throws leaves its input as the reply, and the bot goes on.
 				http.Stop();

@@ -186,7 +186,7 @@ namespace Bot_Core
 			{
 				for (Match match = l.Match(args); match.Success; match = match.NextMatch())
 				{
-					Regex userRegex = new Regex(match.Groups[1].Value, match.Groups[3].Value.Contains('i') ? RegexOptions.ECMAScript | RegexOptions.IgnoreCase : RegexOptions.ECMAScript);
+					Regex userRegex = new Regex(match.Groups[1].Value, match.Groups[3].Value.Contains('i') ? RegexOptions.ECMAScript | RegexOptions.IgnoreCase : RegexOptions.ECMAScript, TimeSpan.FromSeconds(1));
 					string replacement = match.Groups[2].Value;
 
 					if (match.Groups[3].Value.Contains('g'))
@@ -214,7 +214,7 @@ namespace Bot_Core
 			{
 				for (Match match = l.Match(args); match.Success; match = match.NextMatch())
 				{
-					Regex userRegex = new Regex(match.Groups[1].Value, match.Groups[2].Value.Contains('i') ? RegexOptions.ECMAScript | RegexOptions.IgnoreCase : RegexOptions.ECMAScript);
+					Regex userRegex = new Regex(match.Groups[1].Value, match.Groups[2].Value.Contains('i') ? RegexOptions.ECMAScript | RegexOptions.IgnoreCase : RegexOptions.ECMAScript, TimeSpan.FromSeconds(1));
 
 					if (match.Groups[2].Value.Contains('g'))
 					{
@@ -246,17 +246,26 @@ namespace Bot_Core
 			}
 
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(message.FirstOrDefault());
-			HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+			HttpWebResponse response;
+
+			try
+			{
+				response = (HttpWebResponse)request.GetResponse();
+			}
+			catch (WebException ex) when (ex.Response != null)
+			{
+				response = (HttpWebResponse)ex.Response;
+			}
 
 			if (response.StatusCode == HttpStatusCode.OK)
 			{
 				Stream stream = response.GetResponseStream();
 				int contentLength = (int)response.ContentLength;
 				byte[] bytes = new byte[1048576]; /* 1 MB */
-				StringBuilder stringBuilder = new StringBuilder(Math.Max(contentLength, 0));
+				StringBuilder stringBuilder = new StringBuilder(Math.Max(Math.Min(contentLength, bytes.Length), 0));
 				Encoding encoding = Encoding.GetEncoding(response.CharacterSet);
 
-				while ((contentLength = stream.Read(bytes, 0, bytes.Length)) != 0)
+				while (stringBuilder.Length < bytes.Length && (contentLength = stream.Read(bytes, 0, bytes.Length)) != 0)
 				{
 					stringBuilder.Append(encoding.GetString(bytes, 0, contentLength));
 				}

@@ -10,6 +10,7 @@ namespace Bot_Core
 		public event Action<object> Connected;
 		public event Action<object, string> Sent;
 		public event Action<object, string> Received;
+		public event Action<object, string> Closed;
 
 		public bool IsConnected { get; private set; }
 
@@ -60,7 +61,19 @@ namespace Bot_Core
 
 		private void ConnectCallback(IAsyncResult result)
 		{
-			this.Socket.EndConnect(result);
+			try
+			{
+				this.Socket.EndConnect(result);
+			}
+			catch (SocketException ex)
+			{
+				if (this.Closed != null)
+				{
+					this.Closed(this, ex.Message);
+				}
+
+				return;
+			}
 
 			this.IsConnected = this.Socket.Connected;
 
@@ -90,7 +103,18 @@ namespace Bot_Core
 		private void ReceiveCallback(IAsyncResult result)
 		{
 			byte[] bytes = (byte[])result.AsyncState;
-			int offset = this.Socket.EndReceive(result);
+			int offset = 0;
+			string reason = "Connection closed by the server";
+
+			try
+			{
+				offset = this.Socket.EndReceive(result);
+			}
+			catch (SocketException ex)
+			{
+				reason = ex.Message;
+			}
+
 			char[] chars = new char[this.Decoder.GetCharCount(bytes, 0, offset, false)];
 
 			this.Decoder.GetChars(bytes, 0, offset, chars, 0, false);
@@ -102,7 +126,17 @@ namespace Bot_Core
 
 			if (!this.Disposed && offset > 0)
 			{
-				this.Socket.BeginReceive(bytes, 0, bytes.Length, SocketFlags.None, this.ReceiveCallback, bytes);
+				try
+				{
+					this.Socket.BeginReceive(bytes, 0, bytes.Length, SocketFlags.None, this.ReceiveCallback, bytes);
+				}
+				catch (ObjectDisposedException)
+				{
+				}
+			}
+			else if (!this.Disposed && this.Closed != null)
+			{
+				this.Closed(this, reason);
 			}
 		}
 

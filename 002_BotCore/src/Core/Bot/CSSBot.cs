@@ -41,7 +41,7 @@ namespace Bot_Core
 			{
 				if (disposing)
 				{
-					Connections.ForEach(c => c.Dispose());
+					Connections.ToList().ForEach(c => c.Dispose());
 				}
 
 				Disposed = true;
@@ -109,7 +109,7 @@ namespace Bot_Core
 		{
 			while (Connections.Count > 0)
 			{
-				Connections.ForEach(c => c.Process());
+				Connections.ToList().ForEach(c => c.Process());
 				Thread.Sleep(1);
 			}
 		}

@@ -34,6 +34,7 @@ namespace Bot_Core
 			Socket.Connected    += Socket_Connected;
 			Socket.Sent         += Socket_Sent;
 			Socket.Received     += Socket_Received;
+			Socket.Closed       += Socket_Closed;
 
 			Bot.Connections.Add(this);
 			Socket.Connect();
@@ -80,6 +81,12 @@ namespace Bot_Core
 		{
 		}
 
+		void Socket_Closed(Object sender, String reason)
+		{
+			Console.WriteLine("*** " + reason);
+			Dispose();
+		}
+
 		void Socket_Received(Object sender, String text)
 		{
 			ReceiveBuffer.Append(text);
@@ -104,10 +111,14 @@ namespace Bot_Core
 
 				if (line.StartsWith(":"))
 				{
+					if (next == -1) { line += " "; next = line.Length - 1; }
+
 					prefix = line.Substring(start + 2, next - start - 2);
 					start = next;
 					next = line.IndexOf(' ', start + 1);
 				}
+
+				if (next == -1) { line += " "; next = line.Length - 1; }
 
 				command = line.Substring(start + 1, next - start - 1).ToUpperInvariant();
 

@@ -179,7 +179,7 @@ namespace Bot_Core.Tests
 				Assert.Null(server.Read());
 			}
 
-			// Disposing the bot closes its link, and a server that closes the link ends the run.
+			// Disposing the bot with its link open, or a server that closes the link, ends the run.
 			using (IrcServer server = new IrcServer().Welcome())
 			{
 				server.Bot.Dispose();

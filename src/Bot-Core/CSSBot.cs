@@ -53,7 +53,7 @@ namespace Bot_Core
 			if (Disposed) { throw new ObjectDisposedException("CSSBot"); }
 
 			CSSBotConnection connection = new CSSBotConnection(this, endPoint);
-			connection.Message += new Action<CSSBotConnection, String, String, IList<String>>(connection_Message);
+			connection.Message += connection_Message;
 
 			return connection;
 		}

@@ -180,11 +180,11 @@ namespace Bot_Core
 		[PluginEntryPoint]
 		public IEnumerable<string> sed(IDictionary<string, string> data, IEnumerable<string> message)
 		{
-			Regex l = new Regex(@"^s/(|.*?[^\\])/(|.*?[^\\])/([gi]*)$");
+			Regex syntax = new Regex(@"^s/(|.*?[^\\])/(|.*?[^\\])/([gi]*)$");
 
 			foreach (string args in PluginUtil.ArgV(data["msg.pipe"]))
 			{
-				for (Match match = l.Match(args); match.Success; match = match.NextMatch())
+				for (Match match = syntax.Match(args); match.Success; match = match.NextMatch())
 				{
 					Regex userRegex = new Regex(match.Groups[1].Value, match.Groups[3].Value.Contains('i') ? RegexOptions.ECMAScript | RegexOptions.IgnoreCase : RegexOptions.ECMAScript, TimeSpan.FromSeconds(1));
 					string replacement = match.Groups[2].Value;
@@ -208,11 +208,11 @@ namespace Bot_Core
 		[PluginEntryPoint]
 		public IEnumerable<string> grep(IDictionary<string, string> data, IEnumerable<string> message)
 		{
-			Regex l = new Regex(@"^/(.*?[^\\])/([gi]*)$");
+			Regex syntax = new Regex(@"^/(.*?[^\\])/([gi]*)$");
 
 			foreach (String args in PluginUtil.ArgV(data["msg.pipe"]))
 			{
-				for (Match match = l.Match(args); match.Success; match = match.NextMatch())
+				for (Match match = syntax.Match(args); match.Success; match = match.NextMatch())
 				{
 					Regex userRegex = new Regex(match.Groups[1].Value, match.Groups[2].Value.Contains('i') ? RegexOptions.ECMAScript | RegexOptions.IgnoreCase : RegexOptions.ECMAScript, TimeSpan.FromSeconds(1));
 

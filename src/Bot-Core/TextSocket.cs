@@ -103,28 +103,28 @@ namespace Bot_Core
 		private void ReceiveCallback(IAsyncResult result)
 		{
 			byte[] bytes = (byte[])result.AsyncState;
-			int offset = 0;
+			int count = 0;
 			string reason = "Connection closed by the server";
 
 			try
 			{
-				offset = this.Socket.EndReceive(result);
+				count = this.Socket.EndReceive(result);
 			}
 			catch (SocketException ex)
 			{
 				reason = ex.Message;
 			}
 
-			char[] chars = new char[this.Decoder.GetCharCount(bytes, 0, offset, false)];
+			char[] chars = new char[this.Decoder.GetCharCount(bytes, 0, count, false)];
 
-			this.Decoder.GetChars(bytes, 0, offset, chars, 0, false);
+			this.Decoder.GetChars(bytes, 0, count, chars, 0, false);
 
 			if (this.Received != null)
 			{
 				this.Received(this, new string(chars));
 			}
 
-			if (!this.Disposed && offset > 0)
+			if (!this.Disposed && count > 0)
 			{
 				try
 				{

@@ -116,17 +116,17 @@ namespace Bot_Core
 			StringBuilder arg = new StringBuilder();
 			bool[] depth = new bool[operators.Count];
 			int stack = 0;
-			bool quote = false;
+			bool escaped = false;
 
 			foreach (char ch in input)
 			{
 				if (separators.Contains(ch)) // Split character found
 				{
 					// In case of an escaped split character or a quote, append the split character as-is.
-					if (stack > 0 || quote)
+					if (stack > 0 || escaped)
 					{
 						arg.Append(ch);
-						quote = false;
+						escaped = false;
 					}
 					else
 					{
@@ -138,20 +138,20 @@ namespace Bot_Core
 				{
 					// Escaping, add the escape character to stream. This is required as more syntax
 					// is passed onwards to command dispatch.
-					if (quote || !unescape)
+					if (escaped || !unescape)
 					{
 						arg.Append(ch);
 					}
 
-					quote = !quote;
+					escaped = !escaped;
 				}
 				else if (right.Contains(ch) && (depth[right.IndexOf(ch)] || !left.Contains(ch)))
 				{
 					// In case of a quote, add it after unescaping unless unescaping is turned off.
-					if (quote)
+					if (escaped)
 					{
 						arg.Append(ch);
-						quote = false;
+						escaped = false;
 					}
 					else
 					{
@@ -167,10 +167,10 @@ namespace Bot_Core
 				}
 				else if (left.Contains(ch))
 				{
-					if (quote)
+					if (escaped)
 					{
 						arg.Append(ch);
-						quote = false;
+						escaped = false;
 					}
 					else
 					{
@@ -188,12 +188,12 @@ namespace Bot_Core
 				{
 					// Otherwise append any and all characters.
 					arg.Append(ch);
-					quote = false;
+					escaped = false;
 				}
 			}
 
 			// If we still were escaping, add the escape character back.
-			if (quote)
+			if (escaped)
 			{
 				arg.Append(escape);
 			}

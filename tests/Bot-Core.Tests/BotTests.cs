@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Bot_Core.Tests
 {
-	// One test for each job of the bot, with alice in #cssb.
-	public class JobTests
+	// The bot as Program runs it, one test for each thing it does, with alice in #cssb.
+	public class BotTests
 	{
 		[Fact]
 		public void StartsRegistersAnswersPingAndJoinsOnWelcome()
